@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -124,6 +125,31 @@ namespace WhatWatchersWant.Tests
 				Loaded(form);
 				Assert.False(form.Loader.IsExist(first));
 				Assert.True(form.Loader.IsLoaded(second));
+			}
+		}
+
+		[Fact]
+		public void AStillWebPIsShownThroughTheDecoder()
+		{
+			using (var form = Loaded(new MainForm(File("still.webp"))))
+			using (var drawn = Drawn(form))
+			{
+				Assert.Null(form.Loader.Get(form.Current).Animation);
+				Assert.Equal(Color.Red.ToArgb(), drawn.GetPixel(3, 3).ToArgb());
+			}
+		}
+
+		[Fact]
+		public void AnAnimatedWebPPlaysFromTheFrameTimer()
+		{
+			using (var form = Loaded(new MainForm(File("anim.webp"))))
+			{
+				var drawee = form.Loader.Get(form.Current);
+				Assert.True(drawee.Animation);
+				Assert.Equal(3, drawee.NumberFrames);
+				var shown = new HashSet<int>();
+				SpinWait.SpinUntil(() => { using (var drawn = Drawn(form)) return shown.Add(drawn.GetPixel(0, 0).ToArgb()) && shown.Count == 3; }, 5000);
+				Assert.Equal(new HashSet<int> { Color.Red.ToArgb(), Color.Lime.ToArgb(), Color.Blue.ToArgb() }, shown);
 			}
 		}
 	}
