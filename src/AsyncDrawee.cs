@@ -196,6 +196,7 @@ namespace WhatWatchersWant
 			lock (this)
 			{
 				Image.RotateFlip(type);
+				_Rectangle = new(0, 0, Image.Width, Image.Height);
 			}
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -12,6 +13,10 @@ namespace WhatWatchersWant
 		internal AsyncDraweeLoader Loader = new();
 		internal List<string> Files = new();
 		internal string Current;
+		internal Help Help;
+		internal SaveFileDialog SaveFileDialog = new() { Filter = "PNG|*.png|BMP|*.bmp|JPEG|*.jpg;*.jpeg|GIF|*.gif|TIFF|*.tif;*.tiff" };
+		internal OpenFileDialog OpenFileDialog = new();
+		static readonly ImageFormat[] SaveFormats = { ImageFormat.Png, ImageFormat.Bmp, ImageFormat.Jpeg, ImageFormat.Gif, ImageFormat.Tiff };
 
 		static MainForm()
 		{
@@ -56,11 +61,31 @@ namespace WhatWatchersWant
 
 		internal void MainForm_KeyDown(object sender, KeyEventArgs e)
 		{
+			var drawee = this.Loader.Get(this.Current);
 			int index = this.Files.IndexOf(this.Current);
 			switch (e.KeyData)
 			{
 				case Keys.PageUp: if (index > 0) this.Current = this.Files[index - 1]; break;
 				case Keys.PageDown: if (index + 1 < this.Files.Count) this.Current = this.Files[index + 1]; break;
+				case Keys.F1: (this.Help ??= new Help()).Show(); break;
+				case Keys.D1: if (drawee.Animation.GetValueOrDefault()) drawee.StopAnimate(); else drawee.Animate(); break;
+				case Keys.D2: if (drawee.Animation.HasValue) drawee.Frame -= 1; break;
+				case Keys.D3: if (drawee.Animation.HasValue) drawee.Frame += 1; break;
+				case Keys.D4: drawee.FrameInterval -= 1; break;
+				case Keys.D5: drawee.FrameInterval += 1; break;
+				// libgdiplus flips a bitmap that has been drawn without its drawn copy, so a flip is made
+				// of two rotations, which give the same picture under GDI+ too.
+				case Keys.H: drawee.RotateFlip(RotateFlipType.Rotate90FlipNone); drawee.RotateFlip(RotateFlipType.Rotate270FlipX); break;
+				case Keys.V: drawee.RotateFlip(RotateFlipType.Rotate90FlipNone); drawee.RotateFlip(RotateFlipType.Rotate90FlipX); break;
+				case Keys.R: drawee.RotateFlip(RotateFlipType.Rotate90FlipNone); break;
+				case Keys.L: drawee.RotateFlip(RotateFlipType.Rotate270FlipNone); break;
+				case Keys.Control | Keys.S:
+					if (this.SaveFileDialog.ShowDialog(this) == DialogResult.OK) drawee.Save(this.SaveFileDialog.FileName, SaveFormats[this.SaveFileDialog.FilterIndex - 1]);
+					break;
+				case Keys.Control | Keys.O: if (this.OpenFileDialog.ShowDialog(this) == DialogResult.OK) this.Open(this.OpenFileDialog.FileName); break;
+				case Keys.Control | Keys.F2: AsyncDraweeLoader.ShowingFixedDrawee ^= true; break;
+				case Keys.Control | Keys.F3: AsyncDraweeLoader.ReadingForcedly ^= true; if (this.Current != null) this.Open(this.Current); break;
+				case Keys.Alt | Keys.Q: this.Close(); return;
 				default: return;
 			}
 			this.Invalidate();

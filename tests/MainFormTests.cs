@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -16,13 +17,18 @@ namespace WhatWatchersWant.Tests
 	{
 		internal readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
-		public void Dispose() => Directory.Delete(Folder, true);
+		public void Dispose()
+		{
+			AsyncDraweeLoader.ShowingFixedDrawee = AsyncDraweeLoader.ReadingForcedly = false;
+			Directory.Delete(Folder, true);
+		}
 
 		internal string Picture(string name, Color color, ImageFormat format = null)
 		{
 			using (var bitmap = new Bitmap(3, 2))
 			{
 				using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
+				bitmap.SetPixel(0, 0, Color.Black);
 				bitmap.Save(Path.Combine(Folder, name), format ?? ImageFormat.Png);
 			}
 			return Path.Combine(Folder, name);
@@ -45,6 +51,29 @@ namespace WhatWatchersWant.Tests
 				return form.Files.All(file => !form.Loader.IsExist(file) || form.Loader.IsLoaded(file));
 			}, 10000));
 			return form;
+		}
+
+		internal static void Press(MainForm form, params Keys[] keys)
+		{
+			foreach (var key in keys) form.MainForm_KeyDown(form, new KeyEventArgs(key));
+		}
+
+		/// <summary>Presses the keys while a timer accepts the dialog that they open.</summary>
+		internal static void Accept(MainForm form, params Keys[] keys)
+		{
+			using (var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true })
+			{
+				timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Modal)?.AcceptButton.PerformClick();
+				Press(form, keys);
+			}
+		}
+
+		/// <summary>The drawn pixels of the shown drawee, row by row.</summary>
+		internal static List<int> Shown(MainForm form)
+		{
+			var rectangle = form.Loader.Get(form.Current).Rectangle;
+			using (var drawn = Drawn(form))
+				return Enumerable.Range(0, rectangle.Width * rectangle.Height).Select(i => drawn.GetPixel(i % rectangle.Width, i / rectangle.Width).ToArgb()).ToList();
 		}
 
 		internal static Bitmap Drawn(MainForm form)
@@ -80,7 +109,7 @@ namespace WhatWatchersWant.Tests
 					Assert.Equal(shown, form.Current);
 				}
 				form.MainForm_KeyDown(form, new KeyEventArgs(Keys.PageDown));
-				using (var drawn = Drawn(form)) Assert.Equal(Color.Blue.ToArgb(), drawn.GetPixel(0, 0).ToArgb());
+				using (var drawn = Drawn(form)) Assert.Equal(Color.Blue.ToArgb(), drawn.GetPixel(2, 1).ToArgb());
 			}
 		}
 
@@ -89,12 +118,10 @@ namespace WhatWatchersWant.Tests
 		{
 			string text = File("a.txt", "MMMM"), empty = File("b.txt", "");
 			using (var form = Loaded(new MainForm(text)))
-			using (var drawn = Drawn(form))
 			{
-				var rectangle = form.Loader.Get(text).Rectangle;
-				var pixels = Enumerable.Range(0, rectangle.Width * rectangle.Height).Select(i => drawn.GetPixel(i % rectangle.Width, i / rectangle.Width).ToArgb()).ToList();
-				Assert.Equal(form.BackColor.ToArgb(), pixels[0]);
-				Assert.Contains(form.ForeColor.ToArgb(), pixels);
+				var shown = Shown(form);
+				Assert.Equal(form.BackColor.ToArgb(), shown[0]);
+				Assert.Contains(form.ForeColor.ToArgb(), shown);
 				Assert.Equal(new Size(1, 1), form.Loader.Get(empty).Rectangle.Size);
 			}
 		}
@@ -151,6 +178,127 @@ namespace WhatWatchersWant.Tests
 				SpinWait.SpinUntil(() => { using (var drawn = Drawn(form)) return shown.Add(drawn.GetPixel(0, 0).ToArgb()) && shown.Count == 3; }, 5000);
 				Assert.Equal(new HashSet<int> { Color.Red.ToArgb(), Color.Lime.ToArgb(), Color.Blue.ToArgb() }, shown);
 			}
+		}
+
+		[Fact]
+		public void RotatingAndFlippingMoveThePixelsAndSwapTheSize()
+		{
+			using (var form = Loaded(new MainForm(Picture("a.png", Color.Red))))
+				foreach (var (key, size, black) in new[] { (Keys.R, new Size(2, 3), new Point(1, 0)), (Keys.L, new Size(3, 2), new Point(0, 0)), (Keys.H, new Size(3, 2), new Point(2, 0)), (Keys.V, new Size(3, 2), new Point(2, 1)) })
+				{
+					Press(form, key);
+					using (var drawn = Drawn(form))
+					{
+						Assert.Equal(size, form.Loader.Get(form.Current).Rectangle.Size);
+						Assert.Equal(Color.Black.ToArgb(), drawn.GetPixel(black.X, black.Y).ToArgb());
+						Assert.Equal(Color.Red.ToArgb(), drawn.GetPixel(size.Width - 1 - black.X, size.Height - 1 - black.Y).ToArgb());
+						Assert.Equal(form.BackColor.ToArgb(), drawn.GetPixel(size.Width, size.Height - 1).ToArgb());
+					}
+				}
+		}
+
+		[Fact]
+		public void AnAnimatedGifStopsPlaysAndStepsItsFrames()
+		{
+			using (var form = Loaded(new MainForm(File("anim.gif"))))
+			{
+				var drawee = form.Loader.Get(form.Current);
+				foreach (var (key, animation, colour) in new[] { (Keys.D1, false, Color.Empty), (Keys.D2, false, Color.Blue), (Keys.D2, false, Color.Lime), (Keys.D3, false, Color.Blue), (Keys.D1, true, Color.Empty) })
+				{
+					Press(form, key);
+					Assert.Equal(animation, drawee.Animation);
+					if (colour.IsEmpty) continue;
+					using (var drawn = Drawn(form)) Assert.Equal(colour.ToArgb(), drawn.GetPixel(0, 0).ToArgb());
+				}
+				double interval = drawee.FrameInterval;
+				Press(form, Keys.D5, Keys.D5, Keys.D4);
+				Assert.Equal(interval + 1, drawee.FrameInterval);
+			}
+		}
+
+		[Fact]
+		public void CtrlSSavesTheShownPictureInTheChosenTypeAndCtrlOOpensAFile()
+		{
+			string saved = Path.Combine(Folder, "saved.bmp"), other = File("other.txt", "MMMM");
+			using (var form = Loaded(new MainForm(Picture("a.png", Color.Red))))
+			{
+				form.SaveFileDialog.FileName = saved;
+				form.SaveFileDialog.FilterIndex = 2;
+				Accept(form, Keys.Control | Keys.S);
+				form.OpenFileDialog.FileName = other;
+				Accept(form, Keys.Control | Keys.O);
+				Assert.Equal(other, form.Current);
+				Assert.Contains(form.ForeColor.ToArgb(), Shown(Loaded(form)));
+			}
+			using (var image = Image.FromFile(saved))
+			{
+				Assert.Equal(ImageFormat.Bmp, image.RawFormat);
+				Assert.Equal(Color.Red.ToArgb(), ((Bitmap)image).GetPixel(2, 1).ToArgb());
+			}
+		}
+
+		[Fact]
+		public void CtrlF2ShowsTheLoadingAndTheErrorDrawees()
+		{
+			foreach (int i in Enumerable.Range(0, 20)) Picture(i + ".png", Color.Red);
+			string bad = File("bad.png", "not a picture");
+			using (var form = new MainForm())
+			{
+				Press(form, Keys.Control | Keys.F2);
+				form.Open(bad);
+				var loading = form.Loader.Get(bad);
+				Loaded(form);
+				Assert.IsType<AsyncDraweeCursor>(loading);
+				Assert.IsType<AsyncDraweeCursor>(form.Loader.Get(bad));
+				Assert.NotSame(loading, form.Loader.Get(bad));
+				Press(form, Keys.Control | Keys.F2);
+				Assert.IsType<AsyncDraweeEmpty>(form.Loader.Get(bad));
+			}
+		}
+
+		[Fact]
+		public void CtrlF3ShowsABrokenPngAsText()
+		{
+			string bad = File("bad.png", "MMMM");
+			using (var form = Loaded(new MainForm(bad)))
+			{
+				Press(form, Keys.Control | Keys.F3);
+				Assert.Equal(form.BackColor.ToArgb(), Shown(Loaded(form))[0]);
+				Assert.Contains(form.ForeColor.ToArgb(), Shown(form));
+				Press(form, Keys.Control | Keys.F3);
+				Assert.False(Loaded(form).Loader.IsExist(bad));
+			}
+		}
+
+		[Fact]
+		public void F1ShowsOneHelpAgainAfterACloseOrAltQHidesIt()
+		{
+			using (var form = new MainForm())
+			{
+				Press(form, Keys.F1);
+				using (var help = form.Help)
+				{
+					help.Close();
+					Assert.False(help.Visible);
+					Press(form, Keys.F1);
+					Assert.True(help.Visible);
+					typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(help.Controls[0], new object[] { new KeyEventArgs(Keys.Alt | Keys.Q) });
+					Assert.False(help.Visible);
+					Press(form, Keys.F1);
+					Assert.Same(help, form.Help);
+					Assert.True(help.Visible);
+				}
+			}
+		}
+
+		[Fact]
+		public void AltQClosesTheWindowAndDisposesTheLoader()
+		{
+			var form = Loaded(new MainForm(Picture("a.png", Color.Red)));
+			form.Show();
+			Press(form, Keys.Alt | Keys.Q);
+			Assert.True(form.IsDisposed);
+			Assert.Empty(form.Loader.Drawees);
 		}
 	}
 }
