@@ -67,7 +67,15 @@ namespace WhatWatchersWant
 			{
 				case Keys.PageUp: if (index > 0) this.Current = this.Files[index - 1]; break;
 				case Keys.PageDown: if (index + 1 < this.Files.Count) this.Current = this.Files[index + 1]; break;
-				case Keys.F1: (this.Help ??= new Help()).Show(); break;
+				case Keys.F1:
+					if (this.Help == null)
+					{
+						this.Help = new Help();
+						// Mono leaves the keys with a tool window that hides, so the main window takes them back.
+						this.Help.VisibleChanged += (_sender, _e) => { if (!this.Help.Visible) this.Focus(); };
+					}
+					this.Help.Show();
+					break;
 				case Keys.D1: if (drawee.Animation.GetValueOrDefault()) drawee.StopAnimate(); else drawee.Animate(); break;
 				case Keys.D2: if (drawee.Animation.HasValue) drawee.Frame -= 1; break;
 				case Keys.D3: if (drawee.Animation.HasValue) drawee.Frame += 1; break;

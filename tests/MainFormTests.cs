@@ -275,6 +275,7 @@ namespace WhatWatchersWant.Tests
 		{
 			using (var form = new MainForm())
 			{
+				form.Show();
 				Press(form, Keys.F1);
 				using (var help = form.Help)
 				{
@@ -284,6 +285,7 @@ namespace WhatWatchersWant.Tests
 					Assert.True(help.Visible);
 					typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(help.Controls[0], new object[] { new KeyEventArgs(Keys.Alt | Keys.Q) });
 					Assert.False(help.Visible);
+					Assert.True(form.Focused);
 					Press(form, Keys.F1);
 					Assert.Same(help, form.Help);
 					Assert.True(help.Visible);
