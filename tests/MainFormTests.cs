@@ -105,10 +105,10 @@ namespace WhatWatchersWant.Tests
 				Assert.Equal(new[] { a, c }, form.Files);
 				foreach (var (key, shown) in new[] { (Keys.PageUp, a), (Keys.PageDown, c), (Keys.PageDown, c), (Keys.PageUp, a) })
 				{
-					form.MainForm_KeyDown(form, new KeyEventArgs(key));
+					Press(form, key);
 					Assert.Equal(shown, form.Current);
 				}
-				form.MainForm_KeyDown(form, new KeyEventArgs(Keys.PageDown));
+				Press(form, Keys.PageDown);
 				using (var drawn = Drawn(form)) Assert.Equal(Color.Blue.ToArgb(), drawn.GetPixel(2, 1).ToArgb());
 			}
 		}
@@ -263,8 +263,9 @@ namespace WhatWatchersWant.Tests
 			using (var form = Loaded(new MainForm(bad)))
 			{
 				Press(form, Keys.Control | Keys.F3);
-				Assert.Equal(form.BackColor.ToArgb(), Shown(Loaded(form))[0]);
-				Assert.Contains(form.ForeColor.ToArgb(), Shown(form));
+				var shown = Shown(Loaded(form));
+				Assert.Equal(form.BackColor.ToArgb(), shown[0]);
+				Assert.Contains(form.ForeColor.ToArgb(), shown);
 				Press(form, Keys.Control | Keys.F3);
 				Assert.False(Loaded(form).Loader.IsExist(bad));
 			}
