@@ -79,7 +79,8 @@ namespace WhatWatchersWant
 				// Values at or past the end wrap to 0, so the range kept is 0 to NumberFrames - 1,
 				// or 0 when there are no frames.
 				if (_Frame >= NumberFrames) _Frame = 0;
-				if (WICDecoder == null) Image.SelectActiveFrame(FrameDimension, _Frame);
+				// Dispose leaves WICDecoder and Image both null, so a late timer tick does nothing here.
+				if (WICDecoder == null) Image?.SelectActiveFrame(FrameDimension, _Frame);
 				else lock (this)
 				{
 					// Dispose clears WICDecoder under the same lock, so this second check stops a
@@ -288,8 +289,8 @@ namespace WhatWatchersWant
 				var updated = (Action<IAsyncDrawee>)args[0];
 				var hwnd = (IntPtr)args[1];
 				var background = (Color)args[2];
-				var font = (Font)args[3];
-				var foreground = (Brush)args[4];
+				using var font = (Font)args[3];
+				using var foreground = (Brush)args[4];
 				var filenames = new List<string>();
 				// Names are copied first because the loop below assigns into and removes from
 				// Drawees, which would break enumeration of the keys.
@@ -316,10 +317,17 @@ namespace WhatWatchersWant
 								DynamicCaller.Call(@"3-Ws_wic.dll", "WhatWatchersWant.WIC.WICDecoder", wicDecoder, "GetFrame", new object[] { 0 });
 								image = DynamicCaller.Call(@"3-Ws_wic.dll", "WhatWatchersWant.WIC.WICDecoder", wicDecoder, "CreateBitmap", new object[0]) as Bitmap;
 							}
-							catch (Exception r) { throw new NotSupportedException("", r); }
+							catch (Exception r)
+							{
+								// A decoder that could not read the frame is released, so no drawee takes it.
+								if (wicDecoder != null) DynamicCaller.Call(@"3-Ws_wic.dll", "WhatWatchersWant.WIC.WICDecoder", wicDecoder, "Dispose", new object[0]);
+								wicDecoder = null;
+								throw new NotSupportedException("", r);
+							}
 						}
 					}
-					catch (Exception e) when (e is OutOfMemoryException || e is NotSupportedException)
+					// A file deleted since the listing lands here too; as text it shows that it was not found.
+					catch (Exception e) when (e is OutOfMemoryException || e is NotSupportedException || e is FileNotFoundException)
 					{
 						// 画像として対応してない形式はテキストとして読み込みを試みる
 						if (ReadingForcedly) isText = true;
@@ -340,7 +348,8 @@ namespace WhatWatchersWant
 								if (size.Height == 0) size.Height = 1;
 								image = new Bitmap((int)size.Width, (int)size.Height);
 							}
-							catch (FileNotFoundException)
+							// Mono's RichTextBox wraps the FileNotFoundException in an IOException.
+							catch (IOException e) when (e is FileNotFoundException || e.InnerException is FileNotFoundException)
 							{
 								text = "ファイルが見つかりませんでした。";
 								var size = graphics.MeasureString(text, font);
@@ -364,7 +373,7 @@ namespace WhatWatchersWant
 					}
 					// A failed file is reported with its current null value and then dropped, so
 					// IsExist becomes false and Get returns the error or empty drawee.
-					if (image == null) { updated(Drawees[filename]); Drawees.Remove(filename); }
+					if (image == null) { updated(Drawees[filename]); lock (Drawees) Drawees.Remove(filename); }
 					else
 					{
 						if (NeedThumbnailExtList.Contains(ext))
@@ -375,7 +384,7 @@ namespace WhatWatchersWant
 							image.Dispose();
 							image = thumbnail;
 						}
-						Drawees[filename] = new AsyncDraweeImage(image, wicDecoder, updated);
+						lock (Drawees) Drawees[filename] = new AsyncDraweeImage(image, wicDecoder, updated);
 						// After an abort the result stays in Drawees so Dispose can free it, but
 						// the caller is not notified.
 						if (!IsAborted) updated(Drawees[filename]);
@@ -394,15 +403,19 @@ namespace WhatWatchersWant
 
 		Parameters ThreadParameters = new();
 
-		public bool IsExist(string filename) => filename != null && Drawees.ContainsKey(filename);
-		public bool IsLoaded(string filename) => IsExist(filename) && Drawees[filename] != null;
+		// Run changes Drawees on its own thread under the same lock.
+		public bool IsExist(string filename) { lock (Drawees) return filename != null && Drawees.ContainsKey(filename); }
+		public bool IsLoaded(string filename) { lock (Drawees) return IsExist(filename) && Drawees[filename] != null; }
 		/// <summary>
 		/// With fixed drawees shown, a missing name gives the error cursor and a pending one the
 		/// wait cursor; otherwise both give the empty drawee.
 		/// </summary>
-		public IAsyncDrawee Get(string filename) => ShowingFixedDrawee
+		public IAsyncDrawee Get(string filename)
+		{
+			lock (Drawees) return ShowingFixedDrawee
 			? IsExist(filename) ? Drawees[filename] ?? LoadingDrawee : ErrorDrawee
 			: IsExist(filename) ? Drawees[filename] ?? EmptyDrawee : EmptyDrawee;
+		}
 
 		public void Dispose()
 		{

@@ -129,14 +129,23 @@ namespace WhatWatchersWant.Tests
 		[Fact]
 		public void AnUndecodableFileIsDroppedAndAnIconGoesThroughItsThumbnail()
 		{
-			string bad = File("bad.png", "not a picture"), icon = File("icon.ico");
+			string bad = File("bad.png", "not a picture"), text = File("gone.txt", "MMMM"), icon = File("icon.ico");
 			using (var form = Loaded(new MainForm(icon)))
-			using (var drawn = Drawn(form))
 			{
-				Assert.False(form.Loader.IsExist(bad));
-				Assert.IsType<AsyncDraweeEmpty>(form.Loader.Get(bad));
-				Assert.Equal(new Size(4, 4), form.Loader.Get(icon).Rectangle.Size);
-				Assert.Equal(Color.Red.ToArgb(), drawn.GetPixel(3, 3).ToArgb());
+				using (var drawn = Drawn(form))
+				{
+					Assert.False(form.Loader.IsExist(bad));
+					Assert.IsType<AsyncDraweeEmpty>(form.Loader.Get(bad));
+					Assert.Equal(new Size(4, 4), form.Loader.Get(icon).Rectangle.Size);
+					Assert.Equal(Color.Red.ToArgb(), drawn.GetPixel(3, 3).ToArgb());
+				}
+				// Files deleted after the listing: a picture is dropped, a text file shows that it was not found.
+				System.IO.File.Delete(bad);
+				System.IO.File.Delete(text);
+				using (var foreground = new SolidBrush(form.ForeColor))
+					form.Loader.Start(_ => { }, form.Handle, form.BackColor, form.Font, foreground, form.Files.ToArray());
+				Assert.False(Loaded(form).Loader.IsExist(bad));
+				Assert.True(form.Loader.IsLoaded(text));
 			}
 		}
 
