@@ -93,10 +93,10 @@ namespace WhatWatchersWant
 		}
 		public int NumberFrames => _NumberFrames;
 		/// <summary>
-		/// Only intervals from 1 up to but not including 0x7FFFFFFF milliseconds are taken;
+		/// Only intervals from 1 up to but not including int.MaxValue milliseconds are taken;
 		/// anything else is ignored and the old interval stays.
 		/// </summary>
-		public double FrameInterval { get => FrameTimer.Interval; set { if (value >= 1 && value < 0x7FFFFFFF) FrameTimer.Interval = value; } }
+		public double FrameInterval { get => FrameTimer.Interval; set { if (value >= 1 && value < int.MaxValue) FrameTimer.Interval = value; } }
 		/// <summary>
 		/// About 30 frames per second: 1000 / 30 = 33.33 ms.
 		/// </summary>
