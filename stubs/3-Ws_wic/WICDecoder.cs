@@ -42,7 +42,7 @@ namespace WhatWatchersWant.WIC
 			var data = bitmap.LockBits(new(0, 0, Frame.Width, Frame.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 			var bytes = Frame.Bytes;
 			for (int y = 0; y < Frame.Height; y++)
-				Marshal.Copy(bytes, y * Frame.RowBytes, data.Scan0 + y * data.Stride, Frame.Width * 4);
+				Marshal.Copy(bytes, y * Frame.RowBytes, data.Scan0 + y * data.Stride, Frame.Width * Frame.BytesPerPixel);
 			bitmap.UnlockBits(data);
 		}
 
